@@ -1,0 +1,182 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+
+public partial class CImageIO : IDisposable
+{
+    public CImageIO()
+    {
+    }
+
+    private void Cleanup()
+    {
+    }
+
+    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+    public unsafe bool save_bitmap_256(int iW, int iH, int* pBits, sbyte* tFileName)
+    {
+        Bitmap image = create_bitmap_256(iW, iH, pBits);
+        if (image == null)
+        {
+            return false;
+        }
+
+        // tFileName is read as a null-terminated 8-bit string.
+        string fileName = new string(tFileName);
+        image.Save(fileName);
+        return true;
+    }
+
+    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+    public unsafe bool getBitmapDataInt(sbyte* tFileName, int* iW, int* iH, int** ppBits)
+    {
+        Bitmap bitmap = read_bitmap(tFileName);
+        if (bitmap == null)
+        {
+            return false;
+        }
+
+        return getBitmapDataInt(bitmap, iW, iH, ppBits);
+    }
+
+    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+    public unsafe bool getBitmapDataInt(Bitmap bmp, int* iW, int* iH, int** ppBits)
+    {
+        // Any buffer already in *ppBits is released first, so the caller must pass null or a
+        // pointer from Module1.@new; the old buffer is gone even when false is returned.
+        uint oldPtr = (uint)(*ppBits);
+        if (oldPtr != 0)
+        {
+            Module1.delete(oldPtr);
+            *ppBits = null;
+        }
+
+        if (bmp == null)
+        {
+            return false;
+        }
+
+        *iW = bmp.Width;
+        int height = bmp.Height;
+        *iH = height;
+
+        uint pixelCount = (uint)((*iW) * height);
+        // Four bytes per int pixel; past 0x3FFFFFFF pixels the shift would wrap, so the size
+        // saturates to uint.MaxValue and the allocation gets that size instead of a wrapped small
+        // one.
+        uint byteCount = (pixelCount <= 0x3FFFFFFFu) ? (pixelCount << 2) : uint.MaxValue;
+        void* outBits = Module1.@new(byteCount);
+        *ppBits = (int*)outBits;
+        int* outPixels = (int*)outBits;
+
+        switch (bmp.PixelFormat)
+        {
+            case PixelFormat.Format24bppRgb:
+            {
+                Rectangle r = new Rectangle(0, 0, bmp.Width, bmp.Height);
+                BitmapData data = bmp.LockBits(r, ImageLockMode.ReadWrite, bmp.PixelFormat);
+
+                byte* row = (byte*)data.Scan0.ToPointer();
+                int* outRow = outPixels;
+
+                for (int y = 0; y < *iH; ++y)
+                {
+                    for (int x = 0; x < *iW; ++x)
+                    {
+                        byte* p = row + (x * 3);
+                        // Averages nothing: the channel sum is halved, so white (255,255,255)
+                        // gives 765/2 = 382, above the 0..255 range the 8-bit path produces.
+                        outRow[x] = (p[0] + p[1] + p[2]) / 2;
+                    }
+
+                    outRow += *iW;
+                    // Stride can exceed the visible row bytes, so rows advance by Stride while the
+                    // output stays packed at iW ints per row.
+                    row += data.Stride;
+                }
+
+                bmp.UnlockBits(data);
+                return true;
+            }
+
+            case PixelFormat.Format8bppIndexed:
+            {
+                Rectangle r = new Rectangle(0, 0, bmp.Width, bmp.Height);
+                BitmapData data = bmp.LockBits(r, ImageLockMode.ReadWrite, bmp.PixelFormat);
+
+                byte* row = (byte*)data.Scan0.ToPointer();
+                int* outRow = outPixels;
+
+                for (int y = 0; y < *iH; ++y)
+                {
+                    for (int x = 0; x < *iW; ++x)
+                    {
+                        outRow[x] = row[x];
+                    }
+
+                    outRow += *iW;
+                    row += data.Stride;
+                }
+
+                bmp.UnlockBits(data);
+                return true;
+            }
+
+            // For other pixel formats the new buffer is still stored in *ppBits but left unfilled;
+            // the caller owns it even though false comes back.
+            default:
+                return false;
+        }
+    }
+
+    public unsafe Bitmap create_bitmap_256(int iW, int iH, int* pBits)
+    {
+        Bitmap bmp = new Bitmap(iW, iH, PixelFormat.Format8bppIndexed);
+        if (bmp == null)
+        {
+            return null;
+        }
+
+        Rectangle r = new Rectangle(0, 0, bmp.Width, bmp.Height);
+        BitmapData data = bmp.LockBits(r, ImageLockMode.ReadWrite, bmp.PixelFormat);
+
+        byte* row = (byte*)data.Scan0.ToPointer();
+        int* inRow = pBits;
+
+        for (int y = 0; y < iH; ++y)
+        {
+            for (int x = 0; x < iW; ++x)
+            {
+                // Only the low byte is kept: 256 becomes 0 and -1 becomes 255.
+                row[x] = unchecked((byte)inRow[x]);
+            }
+
+            row += data.Stride;
+            inRow += iW;
+        }
+
+        bmp.UnlockBits(data);
+
+        // Palette returns a copy, so the edited entries take effect only once assigned back below.
+        ColorPalette pal = bmp.Palette;
+        for (int i = 0; i < 256; ++i)
+        {
+            Color c = Color.FromArgb(i, i, i);
+            pal.Entries[i] = c;
+            bmp.Palette.Entries[i] = c;
+        }
+
+        bmp.Palette = pal;
+        return bmp;
+    }
+
+    protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool b)
+    {
+    }
+
+    public void Dispose()
+    {
+        Dispose(true);
+        GC.SuppressFinalize(this);
+    }
+}

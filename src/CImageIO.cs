@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.IO;
 using System.Drawing.Imaging;
 
 public partial class CImageIO : IDisposable
@@ -39,15 +40,35 @@ public partial class CImageIO : IDisposable
         return getBitmapDataInt(bitmap, iW, iH, ppBits);
     }
 
+    // tFileName is read as a null-terminated 8-bit string; a missing file or one that is not an
+    // image gives null.
+    public unsafe Bitmap read_bitmap(sbyte* tFileName)
+    {
+        string fileName = new string(tFileName);
+        if (!File.Exists(fileName))
+        {
+            return null;
+        }
+
+        try
+        {
+            return new Bitmap(fileName);
+        }
+        catch (ArgumentException)
+        {
+            return null;
+        }
+    }
+
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     public unsafe bool getBitmapDataInt(Bitmap bmp, int* iW, int* iH, int** ppBits)
     {
         // Any buffer already in *ppBits is released first, so the caller must pass null or a
-        // pointer from Module1.@new; the old buffer is gone even when false is returned.
+        // pointer from Kernel.Allocate; the old buffer is gone even when false is returned.
         uint oldPtr = (uint)(*ppBits);
         if (oldPtr != 0)
         {
-            Module1.delete(oldPtr);
+            Kernel.Release((void*)oldPtr);
             *ppBits = null;
         }
 
@@ -65,7 +86,7 @@ public partial class CImageIO : IDisposable
         // saturates to uint.MaxValue and the allocation gets that size instead of a wrapped small
         // one.
         uint byteCount = (pixelCount <= 0x3FFFFFFFu) ? (pixelCount << 2) : uint.MaxValue;
-        void* outBits = Module1.@new(byteCount);
+        void* outBits = Kernel.Allocate(byteCount);
         *ppBits = (int*)outBits;
         int* outPixels = (int*)outBits;
 

@@ -322,6 +322,21 @@ internal partial class Kernel {
     }
 
     /// <summary>
+    /// A grid holds its cells at offset 0, a row-major table of 16-byte peaks, with the column count
+    /// at 8 and the row count at 12. A column outside the grid gives null, while rows wrap round as
+    /// the Radon angle axis does, so row -1 is the last row.
+    /// </summary>
+    internal static unsafe cpeak* GetGridPeak(PeakGrid* grid, int col, int row) {
+        int cols = *(int*)((byte*)grid + 8);
+        int rows = *(int*)((byte*)grid + 12);
+        if (col < 0 || col >= cols) {
+            return null;
+        }
+        row = (row % rows + rows) % rows;
+        return (cpeak*)(*(byte**)grid + (row * cols + col) * 16);
+    }
+
+    /// <summary>
     /// Gathers active minimum-grid peaks inside the inclusive rectangle, first mapping the
     /// rectangle to grid cells and then checking the exact coordinates, because a cell can hold a
     /// peak lying just outside the rectangle.
@@ -480,6 +495,25 @@ internal partial class Kernel {
         *(int*)((byte*)image + 8) = 0;
         *(int*)((byte*)image + 12) = 0;
         *(int*)((byte*)image + 16) = 0;
+        return true;
+    }
+
+    /// <summary>
+    /// The old image is freed, then a zeroed buffer of iW*iH ints becomes both the owned buffer at
+    /// offset 4 and the data at 8, with width at 12 and height at 16.
+    /// </summary>
+    internal static unsafe bool Create(CImage32i* image, int iW, int iH) {
+        FreeImage(image);
+        int count = iW * iH;
+        void* buffer = Allocate((uint)count <= 1073741823u ? (uint)(count << 2) : uint.MaxValue);
+        if (buffer == null) {
+            return false;
+        }
+        *(void**)((byte*)image + 4) = buffer;
+        *(void**)((byte*)image + 8) = buffer;
+        *(int*)((byte*)image + 12) = iW;
+        *(int*)((byte*)image + 16) = iH;
+        Fill(image, 0);
         return true;
     }
 
@@ -955,6 +989,24 @@ internal partial class Kernel {
     }
 
     /// <summary>
+    /// In rows iTop to iBottom-1, the columns left of iLeft take the value at iLeft and the columns
+    /// right of iRight the value at iRight.
+    /// </summary>
+    internal static unsafe void ExtendBorder(CImage32i* image, int iLeft, int iTop, int iRight, int iBottom) {
+        int width = GetWidth(image);
+        int* row = GetData(image) + iTop * width;
+        for (int y = iTop; y < iBottom; y++) {
+            for (int x = 0; x < iLeft; x++) {
+                row[x] = row[iLeft];
+            }
+            for (int x = iRight + 1; x < width; x++) {
+                row[x] = row[iRight];
+            }
+            row = row + width;
+        }
+    }
+
+    /// <summary>
     /// The area kernels receive a row step of width minus 2*radius rather than the image width. For
     /// width 100 and radius 2 the kernel steps 96 pixels between its rows.
     /// </summary>
@@ -1157,6 +1209,26 @@ internal partial class Kernel {
             if (error >= TgtWidth) {
                 error = error - TgtWidth;
                 Source = Source + 1;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Source rows are picked with the same step and error rule as ScaleLine, and each picked row is
+    /// resampled with it.
+    /// </summary>
+    internal static unsafe void ScaleRect(int* Target, int* Source, int SrcWidth, int SrcHeight, int TgtWidth, int TgtHeight) {
+        int step = SrcHeight / TgtHeight;
+        int remainder = SrcHeight % TgtHeight;
+        int error = 0;
+        for (int n = TgtHeight; n > 0; n--) {
+            ScaleLine(Target, Source, SrcWidth, TgtWidth);
+            Target = Target + TgtWidth;
+            Source = Source + step * SrcWidth;
+            error = remainder + error;
+            if (error >= TgtHeight) {
+                error = error - TgtHeight;
+                Source = Source + SrcWidth;
             }
         }
     }
@@ -1478,6 +1550,39 @@ internal partial class Kernel {
         return CopyRect(dst, src, 0, 0, srcW, srcH, (dstW - srcW) / 2, (dstH - srcH) / 2);
     }
 
+    internal static unsafe void Fill(CImage32i* image, int iValue) {
+        int* pixel = GetData(image);
+        int count = GetHeight(image) * GetWidth(image);
+        for (int n = 0; n < count; n++) {
+            pixel[n] = iValue;
+        }
+    }
+
+    /// <summary>
+    /// Copies the iW x iH block at iX, iY of src to iDstX, iDstY of dst. Nothing is copied and false
+    /// is returned when the block does not lie inside both images.
+    /// </summary>
+    internal static unsafe bool CopyRect(CImage32i* dst, CImage32i* src, int iX, int iY, int iW, int iH, int iDstX, int iDstY) {
+        int srcW = GetWidth(src);
+        int dstW = GetWidth(dst);
+        if (iX < 0 || iY < 0 || iX + iW > srcW || iY + iH > GetHeight(src)) {
+            return false;
+        }
+        if (iDstX < 0 || iDstY < 0 || iDstX + iW > dstW || iDstY + iH > GetHeight(dst)) {
+            return false;
+        }
+        int* source = GetData(src) + (iY * srcW + iX);
+        int* target = GetData(dst) + (iDstY * dstW + iDstX);
+        for (int y = 0; y < iH; y++) {
+            for (int x = 0; x < iW; x++) {
+                target[x] = source[x];
+            }
+            source = source + srcW;
+            target = target + dstW;
+        }
+        return true;
+    }
+
     /// <summary>
     /// iRand+1 columns on each side are overwritten, so iRand 0 still sets the outer column.
     /// </summary>
@@ -1726,6 +1831,18 @@ internal partial class Kernel {
     }
 
     /// <summary>
+    /// Same layout as a PeakGrid: cells at offset 0, columns at 8 and rows at 12. Outside the raster
+    /// null is returned.
+    /// </summary>
+    internal static unsafe SRT.Peak* GetRasterCell(SRT.PeakRaster* rc, int col, int row) {
+        int cols = *(int*)((byte*)rc + 8);
+        if (col < 0 || col >= cols || row < 0 || row >= *(int*)((byte*)rc + 12)) {
+            return null;
+        }
+        return (SRT.Peak*)(*(byte**)rc + (row * cols + col) * 16);
+    }
+
+    /// <summary>
     /// Unlike CopyPeak, this always marks the target active.
     /// </summary>
     internal static unsafe void SetPeak(SRT.Peak* target, SRT.Peak* peak) {
@@ -1883,5 +2000,68 @@ internal partial class Kernel {
             profile[n] = -10;
         }
         return SimulatePeak(simulation, profile, total, iPeakHeightHalf, iKikuchiDiagramSize, fRadonAngleStep, iRadonAngleMax, image, rtSpace, rtPeak);
+    }
+
+    /// <summary>
+    /// Draws the profile as a horizontal band through the middle of a square diagram, takes its
+    /// Radon transform and cuts out the band's peak: the iLength columns of the band in the rows of
+    /// 90 degrees plus and minus iPeakHeightHalf.
+    /// </summary>
+    internal static unsafe bool SimulatePeak(CSimulateRadonPeak* simulation, int* aiProfile, int iLength, int iPeakHeightHalf, int iKikuchiDiagramSize, float fRadonAngleStep, int iRadonAngleMax, CImage32i* image, CImage32i* rtSpace, CImage32i* rtPeak) {
+        int size = iKikuchiDiagramSize;
+        if (!Create(image, size, size)) {
+            return false;
+        }
+        int firstRow = size / 2 - iLength / 2;
+        for (int k = 0; k < iLength; k++) {
+            int y = firstRow + k;
+            if (y < 0 || y >= size) {
+                continue;
+            }
+            int* row = GetData(image) + y * size;
+            for (int x = 0; x < size; x++) {
+                row[x] = aiProfile[k];
+            }
+        }
+        if (!Create(rtSpace, size, (int)(iRadonAngleMax / fRadonAngleStep))) {
+            return false;
+        }
+        Radon(image, rtSpace, fRadonAngleStep);
+        int peakRows = iPeakHeightHalf * 2 + 1;
+        if (!Create(rtPeak, iLength, peakRows)) {
+            return false;
+        }
+        return CopyRect(rtPeak, rtSpace, firstRow, (int)(90f / fRadonAngleStep) - iPeakHeightHalf, iLength, peakRows, 0, 0);
+    }
+
+    /// <summary>
+    /// Row r of the Radon space is the normal angle r*fRadonAngleStep degrees and column c the
+    /// signed distance c - width/2 from the image centre, the geometry RadonToKikuchiBand reads back.
+    /// Every pixel adds its value to the nearest column in every row.
+    /// </summary>
+    private static unsafe void Radon(CImage32i* image, CImage32i* rtSpace, float fRadonAngleStep) {
+        int width = GetWidth(image);
+        int height = GetHeight(image);
+        int radonW = GetWidth(rtSpace);
+        double centerX = width * 0.5;
+        double centerY = height * 0.5;
+        double halfRadonW = radonW * 0.5;
+        int* target = GetData(rtSpace);
+        for (int r = 0; r < GetHeight(rtSpace); r++) {
+            double angle = r * (double)fRadonAngleStep * Math.PI / 180d;
+            double cosA = Math.Cos(angle);
+            double sinA = Math.Sin(angle);
+            int* pixel = GetData(image);
+            for (int y = 0; y < height; y++) {
+                for (int x = 0; x < width; x++) {
+                    int col = (int)Math.Floor((x - centerX) * cosA + (y - centerY) * sinA + halfRadonW + 0.5);
+                    if (col >= 0 && col < radonW) {
+                        target[col] = *pixel + target[col];
+                    }
+                    pixel = pixel + 1;
+                }
+            }
+            target = target + radonW;
+        }
     }
 }

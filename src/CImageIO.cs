@@ -105,9 +105,9 @@ public partial class CImageIO : IDisposable
                     for (int x = 0; x < *iW; ++x)
                     {
                         byte* p = row + (x * 3);
-                        // Averages nothing: the channel sum is halved, so white (255,255,255)
-                        // gives 765/2 = 382, above the 0..255 range the 8-bit path produces.
-                        outRow[x] = (p[0] + p[1] + p[2]) / 2;
+                        // The grey level is the mean of the three channels, in the 0..255 range
+                        // of the 8-bit path.
+                        outRow[x] = (p[0] + p[1] + p[2]) / 3;
                     }
 
                     outRow += *iW;

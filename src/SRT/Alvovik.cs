@@ -892,11 +892,11 @@ internal partial class Kernel {
     /// Weights sum to zero, so a flat area gives zero.
     /// </summary>
     internal static unsafe int js_3x3_laplace(int* P, int sb) {
-        int sum = P[1] * 4 + P[0];
+        int sum = P[1] * 4 + P[2] + P[0];
         int* row = P + sb;
         sum = (row[2] - row[1] * 5 + row[0]) * 4 + sum;
         row = row + sb;
-        return (row[1] * 4 + row[0] + sum) / 6;
+        return (row[1] * 4 + row[2] + row[0] + sum) / 6;
     }
 
     /// <summary>

@@ -903,11 +903,11 @@ internal partial class Kernel {
     /// Weights 1 2 1 / 2 4 2 / 1 2 1 sum to 16.
     /// </summary>
     internal static unsafe int js_3x3_binomglaetten(int* P, int sb) {
-        int sum = P[1] * 2 + P[0];
+        int sum = P[1] * 2 + P[2] + P[0];
         int* row = P + sb;
         sum = (row[1] * 2 + row[2] + row[0]) * 2 + sum;
         row = row + sb;
-        return (row[1] * 2 + row[0] + sum) / 16;
+        return (row[1] * 2 + row[2] + row[0] + sum) / 16;
     }
 
     internal static unsafe int js_5x5_R(int* P, int sb) {

@@ -1007,17 +1007,16 @@ internal partial class Kernel {
     }
 
     /// <summary>
-    /// The area kernels receive a row step of width minus 2*radius rather than the image width. For
-    /// width 100 and radius 2 the kernel steps 96 pixels between its rows.
+    /// The area kernels receive the image width as their row step, since the source rows are that
+    /// far apart.
     /// </summary>
     private static unsafe void FilterArea(CImage32i* image, int* src, int radius, AreaKernel kernel) {
         int width = GetWidth(image);
         int height = GetHeight(image);
-        int stride = width - (radius << 1);
         int* dst = GetData(image) + (radius * width + radius);
         for (int row = 0; row < height - 2 * radius; row++) {
             for (int n = 0; n < width - 2 * radius; n++) {
-                dst[n] = kernel(src + n, stride);
+                dst[n] = kernel(src + n, width);
             }
             src = src + width;
             dst = dst + width;

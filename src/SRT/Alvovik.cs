@@ -915,7 +915,7 @@ internal partial class Kernel {
         int* row = P + sb;
         sum = (((row[0] - row[4]) << 1) - row[3] + row[1]) * 2 + sum;
         row = row + sb;
-        sum = (row[1] - row[8] - row[3] + row[0]) * 8 + sum;
+        sum = (row[1] - row[4] - row[3] + row[0]) * 8 + sum;
         row = row + sb;
         sum = (((row[0] - row[4]) << 1) - row[3] + row[1]) * 2 + sum;
         row = row + sb;

@@ -593,14 +593,8 @@ internal partial class Kernel {
         double sum = 0d;
         for (int y = maskY1; y <= maskY2; y++) {
             for (int x = 0; x <= maskX2 - maskX1; x++) {
-                // Each squared difference keeps the sign of mask minus image, so positive and
-                // negative deviations can cancel. The result is not a plain squared distance.
                 int diff = maskRow[x] - imageRow[x];
-                if (diff < 0) {
-                    sum = sum - diff * diff;
-                } else {
-                    sum = diff * diff + sum;
-                }
+                sum = diff * diff + sum;
             }
             maskRow = maskRow + maskW;
             imageRow = imageRow + imageW;

@@ -43,6 +43,25 @@ public unsafe class RadonTests {
     }
 
     [Fact]
+    public void CollectPeaksFillsUpToTheLimit() {
+        byte* detector = Zeroed(72);
+        *(int*)(detector + 4) = 10;
+        *(int*)(detector + 12) = 10;
+        byte* cells = Grid(detector + 56, 2, 2);
+        Peak(cells, 5, 5, 1, true);
+        Peak(cells + 16, 15, 5, 2, true);
+        Peak(cells + 32, 5, 12, 3, true);
+        Peak(cells + 48, 15, 15, 4, true);
+        Kernel.InitPeak((cpeak*)(cells + 32));
+        byte* peaks = Zeroed(3 * 16);
+        int count;
+        Assert.True(Kernel.CollectPeaks((detective*)detector, 0, 0, 19, 14, (cpeak*)peaks, &count, 3));
+        Assert.Equal(new[] { 5, 5, 1, 1, 15, 5, 2, 1 }, Ints((int*)peaks, 8));
+        Assert.False(Kernel.CollectPeaks((detective*)detector, 0, 0, 19, 19, (cpeak*)peaks, &count, 2));
+        Assert.Equal(2, count);
+    }
+
+    [Fact]
     public void SimulateFromWidthsShowsTheBandInTheNinetyDegreeRow() {
         CImage32i* image = Image(0, 0);
         CImage32i* space = Image(0, 0);

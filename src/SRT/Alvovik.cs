@@ -366,9 +366,9 @@ internal partial class Kernel {
                 }
                 CopyPeak((cpeak*)((byte*)peaks + *iCounter * 16), peak);
                 *iCounter = *iCounter + 1;
-                // Stops one entry short of iMaxCounter and returns false to tell the caller the
-                // output was truncated.
-                if (*iCounter >= iMaxCounter - 1) {
+                // Stops once iMaxCounter entries are filled and returns false to tell the caller
+                // the output may be truncated.
+                if (*iCounter >= iMaxCounter) {
                     return false;
                 }
             }

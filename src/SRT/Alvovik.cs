@@ -1133,7 +1133,6 @@ internal partial class Kernel {
         *rV = *row;
         *rx = (short)iRangeLx;
         *ry = (short)iRangeTy;
-        int found = 0;
         for (int y = iRangeTy; y < iRangeBy; y++) {
             int* pixel = row;
             for (int x = iRangeLx; x < iRangeRx; x++) {
@@ -1142,15 +1141,14 @@ internal partial class Kernel {
                     *rV = value;
                     *rx = (short)x;
                     *ry = (short)y;
-                    found = found + 1;
                 }
                 pixel = pixel + 1;
             }
             row = row + width;
         }
-        // Returns true only if some pixel is strictly greater than the start pixel, so a range
-        // whose maximum sits at its first pixel reports false even though rV, rx and ry are valid.
-        return found > 0;
+        // Like FindMin this always reports success: rV, rx and ry are valid even when the maximum
+        // sits at the start pixel.
+        return true;
     }
 
     internal static unsafe bool FindMin(CImage32i* image, int iRangeLx, int iRangeRx, int iRangeTy, int iRangeBy, int* rV, short* rx, short* ry) {
@@ -1181,7 +1179,7 @@ internal partial class Kernel {
             }
             row = row + width;
         }
-        // Unlike FindMax this always reports success, whether or not a smaller value was found.
+        // Like FindMax this always reports success, whether or not a smaller value was found.
         return true;
     }
 

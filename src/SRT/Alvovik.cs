@@ -1374,10 +1374,10 @@ internal partial class Kernel {
         }
         for (int line = 0; line < lines; line++) {
             int* target = dstLine;
-            // Near the start the window is cut to the pixels from zero to pos+radius, exclusive,
+            // Near the start the window is cut to the pixels from zero to pos+radius, inclusive,
             // and averaged over that shorter count.
             for (int pos = 0; pos < radius; pos++) {
-                int end = pos + radius;
+                int end = pos + radius + 1;
                 if (end > length) {
                     end = length;
                 }

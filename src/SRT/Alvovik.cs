@@ -1575,7 +1575,7 @@ internal partial class Kernel {
     }
 
     /// <summary>
-    /// iRand+1 columns on each side are overwritten, so iRand 0 still sets the outer column.
+    /// iRand columns on each side are overwritten: iRand is the border's width.
     /// </summary>
     internal static unsafe void FillBorder(CImage32i* image, int iRand, int iValue) {
         int height = GetHeight(image);
@@ -1583,7 +1583,7 @@ internal partial class Kernel {
         int* row = GetData(image);
         for (int line = 0; line < height; line++) {
             int* right = row + (width - 1);
-            for (int n = 0; n <= iRand; n++) {
+            for (int n = 0; n < iRand; n++) {
                 row[n] = iValue;
                 *right = iValue;
                 right = right - 1;

@@ -732,7 +732,7 @@ internal partial class Kernel {
             // The first halfW+1 output columns of each row take source values read backwards from
             // column 2*halfW, giving a mirrored border in place of a convolution result.
             int* mirror = srcRow + halfW * 2;
-            int* target = dstRow;
+            int* target = dstRow - halfW;
             for (int n = halfW; n >= 0; n--) {
                 *target = *mirror;
                 mirror = mirror - 1;

@@ -1,7 +1,7 @@
 using System;
 using System.Drawing;
-using System.IO;
 using System.Drawing.Imaging;
+using System.IO;
 
 public partial class CImageIO : IDisposable
 {

@@ -24,7 +24,10 @@ public partial class CImageIO : IDisposable
 
         // tFileName is read as a null-terminated 8-bit string.
         string fileName = new string(tFileName);
-        image.Save(fileName);
+        using (image)
+        {
+            image.Save(fileName);
+        }
         return true;
     }
 

@@ -729,8 +729,8 @@ internal partial class Kernel {
         int* dstRow = GetData(image) + (width * halfH + halfW);
         int lastRow = GetHeight(image) - halfH;
         for (int row = halfH; row < lastRow; row++) {
-            // The first halfW+1 output columns of each row take source values read backwards from
-            // column 2*halfW, giving a mirrored border in place of a convolution result.
+            // The first halfW output columns of each row take source values read backwards from
+            // column 2*halfW, a mirrored border; column halfW then takes its convolution result.
             int* mirror = srcRow + halfW * 2;
             int* target = dstRow - halfW;
             for (int n = halfW; n >= 0; n--) {

@@ -85,10 +85,10 @@ internal unsafe delegate int LineKernel(int* P);
 internal unsafe delegate int AreaKernel(int* P, int sb);
 
 internal partial class Kernel {
-    internal static double Cos45 = Math.Cos(0.7853981633974483);
-    internal static double Sin45 = Math.Sin(0.7853981633974483);
-    internal static double Cos135 = Math.Cos(2.356194490192345);
-    internal static double Sin135 = Math.Sin(2.356194490192345);
+    internal static double Cos45 = Math.Cos(Math.PI / 4);
+    internal static double Sin45 = Math.Sin(Math.PI / 4);
+    internal static double Cos135 = Math.Cos(3 * Math.PI / 4);
+    internal static double Sin135 = Math.Sin(3 * Math.PI / 4);
 
     internal static unsafe void* Allocate(uint size) {
         return (void*)Marshal.AllocHGlobal((IntPtr)(long)size);
@@ -142,7 +142,7 @@ internal partial class Kernel {
         double halfRadonW = iSizeRadonW * 0.5;
         double distL = fLx - halfRadonW;
         double distR = fRx - halfRadonW;
-        double angle = (double)fy * Math.PI / iSizeRadonH;
+        double angle = fy * Math.PI / iSizeRadonH;
         double cosA = Math.Cos(angle);
         double sinA = Math.Sin(angle);
         double cosL = cosA * distL;
@@ -222,7 +222,7 @@ internal partial class Kernel {
         }
         // The box test on MIN_CX and MIN_CY comes first and cheaply; the Euclidean distance must
         // also be below MIN_DXY, which the caller passes truncated from a float.
-        if (Math.Sqrt((double)(dy * dy + dx * dx)) >= MIN_DXY) {
+        if (Math.Sqrt(dy * dy + dx * dx) >= MIN_DXY) {
             return false;
         }
         int valueA = *(int*)((byte*)pA + 8);
@@ -258,7 +258,7 @@ internal partial class Kernel {
         if (dx == 0 && dy == 0) {
             return false;
         }
-        if (Math.Sqrt((double)(dy * dy + dx * dx)) >= MAX_DXY) {
+        if (Math.Sqrt(dy * dy + dx * dx) >= MAX_DXY) {
             return false;
         }
         int valueA = *(int*)((byte*)pA + 8);
@@ -505,7 +505,7 @@ internal partial class Kernel {
     internal static unsafe bool Create(CImage32i* image, int iW, int iH) {
         FreeImage(image);
         int count = iW * iH;
-        void* buffer = Allocate((uint)count <= 1073741823u ? (uint)(count << 2) : uint.MaxValue);
+        void* buffer = Allocate((uint)count <= uint.MaxValue / 4 ? (uint)(count << 2) : uint.MaxValue);
         if (buffer == null) {
             return false;
         }
@@ -1439,7 +1439,7 @@ internal partial class Kernel {
     internal static unsafe float* image2double(CImage32i* I) {
         int count = GetHeight(I) * GetWidth(I);
         int* source = GetData(I);
-        float* result = (float*)Allocate((uint)count <= 1073741823u ? (uint)(count << 2) : uint.MaxValue);
+        float* result = (float*)Allocate((uint)count <= uint.MaxValue / 4 ? (uint)(count << 2) : uint.MaxValue);
         for (int n = 0; n < count; n++) {
             result[n] = source[n];
         }
@@ -1614,7 +1614,7 @@ internal partial class Kernel {
             *rfPeakMinW = 3f;
         }
         *rfPeakMaxW = *rfPeakMinW * 4.25f;
-        *rfPeakMaxH = (float)((float)iSinogramHeight * 2.5999999046325684 / 180d);
+        *rfPeakMaxH = (float)((float)iSinogramHeight * (double)2.6f / 180d);
     }
 
     /// <summary>
@@ -1703,7 +1703,7 @@ internal partial class Kernel {
             uint lineCount = (uint)(iPeaks + 4);
             // The byte size is clamped to uint.MaxValue rather than wrapping, so an oversized
             // request fails in the allocator instead of allocating too little.
-            byte* lineBuffer = (byte*)Allocate(lineCount <= 42949672u ? lineCount * 100u : uint.MaxValue);
+            byte* lineBuffer = (byte*)Allocate(lineCount <= uint.MaxValue / 100 ? lineCount * 100u : uint.MaxValue);
             if (lineBuffer != null) {
                 byte* flag = lineBuffer + 44;
                 for (int n = 0; n < (int)lineCount; n++) {
@@ -1720,7 +1720,7 @@ internal partial class Kernel {
             *lines = lineBuffer;
             Release(*cells);
             uint cellCount = (uint)(*capacity * *capacity);
-            byte* cellBuffer = (byte*)Allocate(cellCount <= 268435455u ? cellCount * 16u : uint.MaxValue);
+            byte* cellBuffer = (byte*)Allocate(cellCount <= uint.MaxValue / 16 ? cellCount * 16u : uint.MaxValue);
             if (cellBuffer != null) {
                 byte* flag = cellBuffer + 12;
                 for (int n = 0; n < (int)cellCount; n++) {
@@ -1925,7 +1925,7 @@ internal partial class Kernel {
         float offset;
         switch (iPeakProfileType) {
         case 1:
-            offset = (float)(width * 1.7999999523162842);
+            offset = (float)(width * (double)1.8f);
             break;
         case 2:
             offset = width * 1.1f;
@@ -1959,7 +1959,7 @@ internal partial class Kernel {
         }
         // The size is clamped the same way as in image2double, so a total too large for four bytes
         // per entry asks the allocator for uint.MaxValue.
-        int* profile = (int*)Allocate((uint)total <= 1073741823u ? (uint)(total << 2) : uint.MaxValue);
+        int* profile = (int*)Allocate((uint)total <= uint.MaxValue / 4 ? (uint)(total << 2) : uint.MaxValue);
         int index = 0;
         for (int n = 0; n < iNumber; n++) {
             int length = aiLength[n];
@@ -1978,7 +1978,7 @@ internal partial class Kernel {
     /// </summary>
     internal static unsafe bool SimulateFromWidths(CSimulateRadonPeak* simulation, int iWidthMax, int iWidthMin, int iPeakHeightHalf, int iKikuchiDiagramSize, float fRadonAngleStep, int iRadonAngleMax, CImage32i* image, CImage32i* rtSpace, CImage32i* rtPeak) {
         int total = iWidthMin * 2 + iWidthMax;
-        int* profile = (int*)Allocate((uint)total <= 1073741823u ? (uint)(total << 2) : uint.MaxValue);
+        int* profile = (int*)Allocate((uint)total <= uint.MaxValue / 4 ? (uint)(total << 2) : uint.MaxValue);
         int innerEnd = iWidthMax + iWidthMin;
         int end = innerEnd + iWidthMin;
         for (int n = 0; n < iWidthMin; n++) {

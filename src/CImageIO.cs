@@ -68,10 +68,9 @@ public partial class CImageIO : IDisposable
     {
         // Any buffer already in *ppBits is released first, so the caller must pass null or a
         // pointer from Kernel.Allocate; the old buffer is gone even when false is returned.
-        uint oldPtr = (uint)(*ppBits);
-        if (oldPtr != 0)
+        if (*ppBits != null)
         {
-            Kernel.Release((void*)oldPtr);
+            Kernel.Release(*ppBits);
             *ppBits = null;
         }
 
@@ -89,9 +88,8 @@ public partial class CImageIO : IDisposable
         // saturates to uint.MaxValue and the allocation gets that size instead of a wrapped small
         // one.
         uint byteCount = (pixelCount <= 0x3FFFFFFFu) ? (pixelCount << 2) : uint.MaxValue;
-        void* outBits = Kernel.Allocate(byteCount);
-        *ppBits = (int*)outBits;
-        int* outPixels = (int*)outBits;
+        int* outPixels = (int*)Kernel.Allocate(byteCount);
+        *ppBits = outPixels;
 
         switch (bmp.PixelFormat)
         {

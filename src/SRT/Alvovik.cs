@@ -121,7 +121,7 @@ internal partial class Kernel {
         CFlattFilter* filter = (CFlattFilter*)background;
         CImage32i* temp = (CImage32i*)((byte*)background + 188);
         CImage32i* flat = (CImage32i*)((byte*)background + 224);
-        *(int*)filter = 1 - (int)((float)((double)(float)GetWidth(image) / (double)fDivisor) * -2d);
+        *(int*)filter = 1 - (int)((float)(GetWidth(image) / fDivisor) * -2d);
         // The vertical pass runs only if the horizontal one succeeded, but the subtraction always
         // happens, even when the flat image was not refreshed.
         if (BoxFilter(filter, image, temp, true)) {
@@ -440,10 +440,10 @@ internal partial class Kernel {
                     int q = p + halfSpan;
                     float tRe = (float)((double)VecRe[q] * (double)wRe - (double)wIm * (double)VecIm[q]);
                     float tIm = (float)((double)VecRe[q] * (double)wIm + (double)wRe * (double)VecIm[q]);
-                    VecRe[q] = (float)((double)VecRe[p] - (double)tRe);
-                    VecIm[q] = (float)((double)VecIm[p] - (double)tIm);
-                    VecRe[p] = (float)((double)VecRe[p] + (double)tRe);
-                    VecIm[p] = (float)((double)VecIm[p] + (double)tIm);
+                    VecRe[q] = VecRe[p] - tRe;
+                    VecIm[q] = VecIm[p] - tIm;
+                    VecRe[p] = VecRe[p] + tRe;
+                    VecIm[p] = VecIm[p] + tIm;
                 }
                 float previous = wRe;
                 wRe = (float)((double)cosStep * (double)wRe - (double)sinStep * (double)wIm);
@@ -451,10 +451,9 @@ internal partial class Kernel {
             }
         }
         if (forward != 0) {
-            float size = Size;
             for (int n = 0; n < Size; n++) {
-                VecRe[n] = (float)((double)VecRe[n] / (double)size);
-                VecIm[n] = (float)((double)VecIm[n] / (double)size);
+                VecRe[n] = VecRe[n] / Size;
+                VecIm[n] = VecIm[n] / Size;
             }
         }
     }
@@ -1747,10 +1746,10 @@ internal partial class Kernel {
     internal static unsafe int CompareLineFitness(void* v1, void* v2) {
         float a = *(float*)((byte*)v1 + 32);
         float b = *(float*)((byte*)v2 + 32);
-        if ((double)a < (double)b) {
+        if (a < b) {
             return 1;
         }
-        if ((double)a > (double)b) {
+        if (a > b) {
             return -1;
         }
         return 0;
@@ -1866,8 +1865,8 @@ internal partial class Kernel {
     /// fSinogramHeight spans pi.
     /// </summary>
     internal static unsafe bool PeaksToLine(SRT.KikuchiLine* line, SRT.BorderPoint* L, SRT.BorderPoint* R, float fSinogramRadius, float fSinogramHeight, float fImageRadius, float fImageCentrX, float fImageCentrY) {
-        float distL = (float)((double)*(float*)L - (double)fSinogramRadius);
-        float distR = (float)((double)*(float*)R - (double)fSinogramRadius);
+        float distL = (float)(*(float*)L - fSinogramRadius);
+        float distR = (float)(*(float*)R - fSinogramRadius);
         float rowL = *(float*)((byte*)L + 4);
         float rowR = *(float*)((byte*)R + 4);
         double angleL = rowL * Math.PI / fSinogramHeight;
@@ -1937,11 +1936,11 @@ internal partial class Kernel {
             offset = 0f;
             break;
         }
-        *(float*)rBorder_L = (float)((double)(float)*(int*)rL + (double)offset);
+        *(float*)rBorder_L = *(int*)rL + offset;
         *(float*)((byte*)rBorder_L + 4) = *(int*)((byte*)rL + 4);
         *(int*)((byte*)rBorder_L + 8) = *(int*)((byte*)rL + 8);
         *((byte*)rBorder_L + 12) = *((byte*)rL + 12);
-        *(float*)rBorder_R = (float)((double)(float)*(int*)rR - (double)offset);
+        *(float*)rBorder_R = *(int*)rR - offset;
         *(float*)((byte*)rBorder_R + 4) = *(int*)((byte*)rR + 4);
         *(int*)((byte*)rBorder_R + 8) = *(int*)((byte*)rR + 8);
         *((byte*)rBorder_R + 12) = *((byte*)rR + 12);

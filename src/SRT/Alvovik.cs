@@ -170,10 +170,10 @@ internal partial class Kernel {
         *(float*)(band + 20) = ry1;
         *(float*)(band + 24) = rx2;
         *(float*)(band + 28) = ry2;
-        *(float*)(band + 32) = (float)(((double)rx1 + (double)lx1) * 0.5);
-        *(float*)(band + 40) = (float)(((double)rx2 + (double)lx2) * 0.5);
-        *(float*)(band + 36) = (float)(((double)ry1 + (double)ly1) * 0.5);
-        *(float*)(band + 44) = (float)(((double)ry2 + (double)ly2) * 0.5);
+        *(float*)(band + 32) = (float)(((double)rx1 + lx1) * 0.5);
+        *(float*)(band + 40) = (float)(((double)rx2 + lx2) * 0.5);
+        *(float*)(band + 36) = (float)(((double)ry1 + ly1) * 0.5);
+        *(float*)(band + 44) = (float)(((double)ry2 + ly2) * 0.5);
         return true;
     }
 
@@ -438,16 +438,16 @@ internal partial class Kernel {
                 for (int k = m; k <= Size; k += span) {
                     int p = k - 1;
                     int q = p + halfSpan;
-                    float tRe = (float)((double)VecRe[q] * (double)wRe - (double)wIm * (double)VecIm[q]);
-                    float tIm = (float)((double)VecRe[q] * (double)wIm + (double)wRe * (double)VecIm[q]);
+                    float tRe = (float)((double)VecRe[q] * wRe - (double)wIm * VecIm[q]);
+                    float tIm = (float)((double)VecRe[q] * wIm + (double)wRe * VecIm[q]);
                     VecRe[q] = VecRe[p] - tRe;
                     VecIm[q] = VecIm[p] - tIm;
                     VecRe[p] = VecRe[p] + tRe;
                     VecIm[p] = VecIm[p] + tIm;
                 }
                 float previous = wRe;
-                wRe = (float)((double)cosStep * (double)wRe - (double)sinStep * (double)wIm);
-                wIm = (float)((double)previous * (double)sinStep + (double)cosStep * (double)wIm);
+                wRe = (float)((double)cosStep * wRe - (double)sinStep * wIm);
+                wIm = (float)((double)previous * sinStep + (double)cosStep * wIm);
             }
         }
         if (forward != 0) {
@@ -598,7 +598,7 @@ internal partial class Kernel {
             maskRow = maskRow + maskW;
             imageRow = imageRow + imageW;
         }
-        *rdDistanceValue = sum / ((double)maskH * (double)maskW);
+        *rdDistanceValue = sum / ((double)maskH * maskW);
         return true;
     }
 
@@ -1229,7 +1229,7 @@ internal partial class Kernel {
     internal static unsafe bool ScaleNearest(CImage32i* image, CImage32i* rSrc, float fScaleFactor) {
         int srcH = GetHeight(rSrc);
         int srcW = GetWidth(rSrc);
-        if (!Create(image, (int)((double)(float)srcW * (double)fScaleFactor + 0.5), (int)((double)(float)srcH * (double)fScaleFactor + 0.5))) {
+        if (!Create(image, (int)((double)(float)srcW * fScaleFactor + 0.5), (int)((double)(float)srcH * fScaleFactor + 0.5))) {
             return false;
         }
         ScaleRect(GetData(image), GetData(rSrc), GetWidth(rSrc), GetHeight(rSrc), GetWidth(image), GetHeight(image));
@@ -1241,29 +1241,29 @@ internal partial class Kernel {
     /// the fractional row and wBottom is that fraction, so the four weights sum to one.
     /// </summary>
     internal static unsafe bool ScaleBilinear(CImage32i* image, CImage32i* rSrc, float fScaleFactor) {
-        int newW = (int)((double)(float)GetWidth(rSrc) * (double)fScaleFactor + 0.5);
-        int newH = (int)((double)(float)GetHeight(rSrc) * (double)fScaleFactor + 0.5);
+        int newW = (int)((double)(float)GetWidth(rSrc) * fScaleFactor + 0.5);
+        int newH = (int)((double)(float)GetHeight(rSrc) * fScaleFactor + 0.5);
         if (!Create(image, newW, newH)) {
             return false;
         }
         for (int row = 0; row < newH; row++) {
-            float srcY = (float)((double)(float)row / (double)fScaleFactor);
+            float srcY = (float)((double)(float)row / fScaleFactor);
             int y0 = (int)srcY;
-            float wTop = (float)(1d - ((double)srcY - (double)(float)y0));
-            float wBottom = (float)(1d - ((double)(float)(y0 + 1) - (double)srcY));
+            float wTop = (float)(1d - (srcY - (double)(float)y0));
+            float wBottom = (float)(1d - ((double)(float)(y0 + 1) - srcY));
             int srcW = GetWidth(rSrc);
             int* top = GetData(rSrc) + srcW * y0;
             int* bottom = top + srcW;
             int* target = GetData(image) + row * newW;
             for (int col = 0; col < newW; col++) {
-                float srcX = (float)((double)(float)col / (double)fScaleFactor);
+                float srcX = (float)((double)(float)col / fScaleFactor);
                 int x0 = (int)srcX;
                 int x1 = x0 + 1;
-                float wLeft = (float)(1d - ((double)srcX - (double)(float)x0));
-                float wRight = (float)(1d - ((double)(float)x1 - (double)srcX));
+                float wLeft = (float)(1d - (srcX - (double)(float)x0));
+                float wRight = (float)(1d - ((double)(float)x1 - srcX));
                 // The neighbour at x0+1 and y0+1 is always read, so the source needs a pixel
                 // beyond every mapped position.
-                target[col] = (int)((float)((double)(float)top[x0] * (double)wTop * wLeft + (double)(float)top[x1] * (double)wTop * wRight + (double)(float)bottom[x0] * (double)wBottom * wLeft + (double)(float)bottom[x1] * (double)wBottom * wRight) + 0.5);
+                target[col] = (int)((float)((double)(float)top[x0] * wTop * wLeft + (double)(float)top[x1] * wTop * wRight + (double)(float)bottom[x0] * wBottom * wLeft + (double)(float)bottom[x1] * wBottom * wRight) + 0.5);
             }
         }
         return true;
@@ -1496,12 +1496,12 @@ internal partial class Kernel {
         float centerY = iSrcH * 0.5f;
         int* dstRow = pDst;
         for (int row = 0; row < iSrcH; row++) {
-            double dy = (double)(float)row - (double)centerY;
+            double dy = (double)(float)row - centerY;
             float baseX = (float)(centerX - sinA * dy);
             float baseY = (float)(cosA * dy + centerY);
             int* target = dstRow;
             for (int col = 0; col < iSrcW; col++) {
-                double dx = (double)(float)col - (double)centerX;
+                double dx = (double)(float)col - centerX;
                 float sx = (float)(cosA * dx + baseX);
                 float sy = (float)(sinA * dx + baseY);
                 int x0 = (int)sx;
@@ -1512,12 +1512,12 @@ internal partial class Kernel {
                 // Pixels whose 2x2 source neighbourhood is not fully inside the image get the
                 // Average value instead of an extrapolated one.
                 if (x0 >= 0 && x1 < iSrcW && y0 >= 0 && y1 < iSrcH) {
-                    float fx = (float)((double)sx - (double)(float)x0);
-                    float fxInv = (float)((double)(float)x1 - (double)sx);
+                    float fx = (float)(sx - (double)(float)x0);
+                    float fxInv = (float)((double)(float)x1 - sx);
                     int* rowTop = pSrc + y0 * iSrcW;
                     int* rowBottom = pSrc + y1 * iSrcW;
                     // The result is truncated, not rounded, unlike ScaleBilinear which adds 0.5.
-                    value = (int)(((double)(float)rowBottom[x1] * (double)fx + (double)(float)rowBottom[x0] * (double)fxInv) * (float)((double)sy - (double)(float)y0) + ((double)(float)rowTop[x1] * (double)fx + (double)(float)rowTop[x0] * (double)fxInv) * (float)((double)(float)y1 - (double)sy));
+                    value = (int)(((double)(float)rowBottom[x1] * fx + (double)(float)rowBottom[x0] * fxInv) * (float)(sy - (double)(float)y0) + ((double)(float)rowTop[x1] * fx + (double)(float)rowTop[x0] * fxInv) * (float)((double)(float)y1 - sy));
                 }
                 *target = value;
                 target = target + 1;
@@ -1875,19 +1875,19 @@ internal partial class Kernel {
         double angleR = rowR * Math.PI / fSinogramHeight;
         float cosR = (float)Math.Cos(angleR);
         float sinR = (float)Math.Sin(angleR);
-        double cosDistL = (double)cosL * (double)distL;
-        double sinRadiusL = (double)sinL * (double)fImageRadius;
+        double cosDistL = (double)cosL * distL;
+        double sinRadiusL = (double)sinL * fImageRadius;
         float x1 = (float)(sinRadiusL + cosDistL + fImageCentrX);
-        double sinDistL = (double)sinL * (double)distL;
-        double cosRadiusL = (double)cosL * (double)fImageRadius;
+        double sinDistL = (double)sinL * distL;
+        double cosRadiusL = (double)cosL * fImageRadius;
         float y1 = (float)(sinDistL - cosRadiusL + fImageCentrY);
         float x2 = (float)(cosDistL - sinRadiusL + fImageCentrX);
         float y2 = (float)(cosRadiusL + sinDistL + fImageCentrY);
-        double cosDistR = (double)cosR * (double)distR;
-        double sinRadiusR = (double)sinR * (double)fImageRadius;
+        double cosDistR = (double)cosR * distR;
+        double sinRadiusR = (double)sinR * fImageRadius;
         float x3 = (float)(sinRadiusR + cosDistR + fImageCentrX);
-        double sinDistR = (double)sinR * (double)distR;
-        double cosRadiusR = (double)cosR * (double)fImageRadius;
+        double sinDistR = (double)sinR * distR;
+        double cosRadiusR = (double)cosR * fImageRadius;
         float y3 = (float)(sinDistR - cosRadiusR + fImageCentrY);
         float x4 = (float)(cosDistR - sinRadiusR + fImageCentrX);
         float y4 = (float)(cosRadiusR + sinDistR + fImageCentrY);
@@ -1900,10 +1900,10 @@ internal partial class Kernel {
         *(float*)(l + 68) = y3;
         *(float*)(l + 80) = x4;
         *(float*)(l + 84) = y4;
-        *(float*)(l + 32) = (float)(((double)x3 + (double)x1) * 0.5);
-        *(float*)(l + 48) = (float)(((double)x4 + (double)x2) * 0.5);
-        *(float*)(l + 36) = (float)(((double)y3 + (double)y1) * 0.5);
-        *(float*)(l + 52) = (float)(((double)y4 + (double)y2) * 0.5);
+        *(float*)(l + 32) = (float)(((double)x3 + x1) * 0.5);
+        *(float*)(l + 48) = (float)(((double)x4 + x2) * 0.5);
+        *(float*)(l + 36) = (float)(((double)y3 + y1) * 0.5);
+        *(float*)(l + 52) = (float)(((double)y4 + y2) * 0.5);
         return true;
     }
 

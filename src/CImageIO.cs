@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Runtime.InteropServices;
 
 public partial class CImageIO : IDisposable
 {
@@ -13,7 +14,7 @@ public partial class CImageIO : IDisposable
     {
     }
 
-    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+    [return: MarshalAs(UnmanagedType.U1)]
     public unsafe bool save_bitmap_256(int iW, int iH, int* pBits, sbyte* tFileName)
     {
         Bitmap image = create_bitmap_256(iW, iH, pBits);
@@ -31,7 +32,7 @@ public partial class CImageIO : IDisposable
         return true;
     }
 
-    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+    [return: MarshalAs(UnmanagedType.U1)]
     public unsafe bool getBitmapDataInt(sbyte* tFileName, int* iW, int* iH, int** ppBits)
     {
         Bitmap bitmap = read_bitmap(tFileName);
@@ -63,7 +64,7 @@ public partial class CImageIO : IDisposable
         }
     }
 
-    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+    [return: MarshalAs(UnmanagedType.U1)]
     public unsafe bool getBitmapDataInt(Bitmap bmp, int* iW, int* iH, int** ppBits)
     {
         // Any buffer already in *ppBits is released first, so the caller must pass null or a
@@ -192,7 +193,7 @@ public partial class CImageIO : IDisposable
         return bmp;
     }
 
-    protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool b)
+    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool b)
     {
     }
 
